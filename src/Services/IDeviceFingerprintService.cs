@@ -1,0 +1,7 @@
+namespace LiveAIHost.Services;
+
+public interface IDeviceFingerprintService
+{
+    string GetFingerprint();
+    string GetDeviceName();
+}
