@@ -1,0 +1,6 @@
+namespace LiveAIHost.Services;
+
+public class HotkeyEventArgs : EventArgs
+{
+    public string Action { get; set; } = string.Empty;
+}
