@@ -81,7 +81,7 @@ public sealed class LocalSettingsStore
             JsonValueKind.String => el.GetString(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
-            JsonValueKind.Number => el.TryGetInt32(out var i) ? i : el.GetDouble(),
+            JsonValueKind.Number => el.TryGetInt32(out var i) ? (object)i : el.GetDouble(),
             _ => null
         };
         // Null, array and object values return false even though the key exists.
