@@ -193,12 +193,27 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    def body(self):
+    def raw_body(self):
+        # .NET sends JSON bodies chunked, without a Content-Length.
+        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
+            data = b""
+            while True:
+                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+                if size == 0:
+                    while self.rfile.readline().strip():
+                        pass
+                    return data
+                data += self.rfile.read(size)
+                self.rfile.readline()
         n = int(self.headers.get("Content-Length") or 0)
-        if n == 0:
+        return self.rfile.read(n) if n else b""
+
+    def body(self):
+        raw = self.raw_body()
+        if not raw:
             return {}
         try:
-            data = json.loads(self.rfile.read(n))
+            data = json.loads(raw)
         except ValueError:
             return None
         return data if isinstance(data, dict) else None

@@ -1,0 +1,62 @@
+using LiveAIHost.Services;
+using LiveAIHost.ViewModels;
+using Xunit;
+
+namespace LiveAIHost.Tests;
+
+[Collection(BackendCollection.Name)]
+public class BackendLifecycleTests
+{
+    private readonly BackendFixture _backend;
+
+    public BackendLifecycleTests(BackendFixture backend) => _backend = backend;
+
+    [Fact]
+    public async Task StartedBackend_AnswersHealth_StopEndsIt_AndRestartBringsItBack()
+    {
+        Assert.True(_backend.Manager.IsRunning);
+        Assert.True(await _backend.Api.IsConnectedAsync());
+
+        await _backend.Manager.StopBackendAsync(1);
+        Assert.False(_backend.Manager.IsRunning);
+        Assert.Equal("Stopped", _backend.Manager.BackendStatus);
+        Assert.False(await _backend.Api.IsConnectedAsync());
+
+        Assert.True(await _backend.Manager.RestartBackendAsync(1));
+        Assert.True(await _backend.Api.IsConnectedAsync());
+    }
+
+    [Fact]
+    public async Task MissingMainPy_GivesFalse()
+    {
+        var script = Path.Combine(AppContext.BaseDirectory, "Backend", "main.py");
+        var aside = script + ".aside";
+        File.Move(script, aside);
+        try
+        {
+            Assert.False(await new BackendProcessManager().StartBackendAsync());
+        }
+        finally
+        {
+            File.Move(aside, script);
+        }
+    }
+
+    [Fact]
+    public async Task WindowActivation_ConnectsToTheBackend()
+    {
+        // Toasts switched off in Settings keep the notification service away from WinRT, which
+        // cannot run here.
+        var settings = new LocalSettingsStore();
+        settings["Settings.Notifications.Toast"] = false;
+        settings.Save();
+        var api = new ApiService();
+        var viewModel = new MainViewModel(api, new StreamService(api), new ConfigService(), new NotificationService());
+
+        await viewModel.OnWindowActivatedAsync();
+
+        Assert.True(viewModel.IsConnected);
+        Assert.Equal("Connected", viewModel.StatusMessage);
+        Assert.Equal(StreamStatus.Offline, viewModel.ConnectionStatus);
+    }
+}
