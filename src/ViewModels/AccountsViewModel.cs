@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Text.Json;
 using LiveAIHost.Services;
 
 namespace LiveAIHost.ViewModels;
@@ -59,7 +60,7 @@ public class AccountsViewModel : INotifyPropertyChanged
         try
         {
             StatusMessage = "Loading accounts...";
-            var accounts = await _apiService.GetAsync<List<dynamic>>("accounts");
+            var accounts = await _apiService.GetAsync<List<JsonElement>>("accounts");
             // A null list leaves Accounts untouched and the status at "Loading accounts...".
             if (accounts != null)
             {
@@ -70,18 +71,18 @@ public class AccountsViewModel : INotifyPropertyChanged
                 {
                     Accounts.Add(new Account
                     {
-                        Id = acc.id ?? string.Empty,
-                        Username = acc.username ?? string.Empty,
+                        Id = acc.GetProperty("id").GetString() ?? string.Empty,
+                        Username = acc.GetProperty("username").GetString() ?? string.Empty,
                     });
                 }
 
                 // Load selected account from backend
-                var selected = await _apiService.GetAsync<dynamic>("accounts/selected");
-                if (selected != null)
+                var selected = await _apiService.GetAsync<JsonElement>("accounts/selected");
+                if (selected.ValueKind == JsonValueKind.Object)
                 {
                     // Matched by Id. When no loaded account has that Id, the selection becomes
                     // null.
-                    SelectedAccount = Accounts.FirstOrDefault(a => a.Id == selected.account_id);
+                    SelectedAccount = Accounts.FirstOrDefault(a => a.Id == selected.GetProperty("account_id").GetString());
                 }
 
                 StatusMessage = $"Accounts: {Accounts.Count}";
@@ -105,7 +106,7 @@ public class AccountsViewModel : INotifyPropertyChanged
         try
         {
             StatusMessage = "Switching account...";
-            var result = await _apiService.PostAsync<dynamic>($"accounts/{account.Id}/select", null);
+            var result = await _apiService.PostAsync<object>($"accounts/{account.Id}/select", null);
             // The selection changes locally only after a non-null reply. A null reply leaves the
             // status at "Switching account...".
             if (result != null)
@@ -144,7 +145,7 @@ public class AccountsViewModel : INotifyPropertyChanged
                 tiktok_username = NewAccountUsername,
             };
 
-            var result = await _apiService.PostAsync<dynamic>("accounts", request);
+            var result = await _apiService.PostAsync<object>("accounts", request);
             if (result != null)
             {
                 NewAccountUsername = string.Empty;
