@@ -467,6 +467,7 @@ namespace LiveAIHost.ViewModels
                         _dispatcherQueue.TryEnqueue(() =>
                         {
                             GiftCountText = _giftCount.ToString() + " gifts";
+                            RecentGifts.Insert(0, new Gift { Username = username, GiftName = giftName });
                         });
                         chatMessage = new ChatMessage
                         {
@@ -569,6 +570,12 @@ namespace LiveAIHost.ViewModels
                             Log.Information("[LiveMonitor] Messages cleared after user_disconnect");
                         });
                         return;
+                }
+
+                // Every message is kept in the history, which LoadHistoryAsync reads back.
+                if (chatMessage != null)
+                {
+                    _storageService.SaveChatMessage(chatMessage);
                 }
 
                 // While paused, counters still rise but messages are dropped, not held back for

@@ -77,6 +77,9 @@ namespace LiveAIHost.Views.Pages
         /// </summary>
         private async void ProcessButton_Click(object sender, RoutedEventArgs e)
         {
+            // Tag carries the queue item's Id, set by the item template.
+            if (sender is Button { Tag: string itemId })
+                await _viewModel.ProcessQueueItemAsync(itemId);
         }
 
         /// <summary>
@@ -84,6 +87,8 @@ namespace LiveAIHost.Views.Pages
         /// </summary>
         private async void SkipButton_Click(object sender, RoutedEventArgs e)
         {
+            if (sender is Button { Tag: string itemId })
+                await _viewModel.SkipQueueItemAsync(itemId);
         }
 
         /// <summary>
