@@ -79,6 +79,13 @@ namespace LiveAIHost.Views.Pages
                     profileNameBlock.Text = string.IsNullOrEmpty(name) ? "No profile selected" : name;
             }
 
+            // Wire up voices count; the event follows every reload of the list.
+            if (this.FindName("VoicesCount") is TextBlock countBlock)
+            {
+                _viewModel.VoicesAvailabilityChanged += (sender, hasVoices) =>
+                    countBlock.Text = $"{_viewModel.VoiceProfiles.Count} voices";
+            }
+
             // Wire up voices availability banner
             if (this.FindName("NoVoicesBanner") is Border banner)
             {
@@ -109,6 +116,15 @@ namespace LiveAIHost.Views.Pages
             }
 
             Log.Information("VoiceProfilePage bindings wired");
+        }
+
+        /// <summary>
+        /// Clicking a profile makes it the voice in use.
+        /// </summary>
+        private void VoiceProfilesList_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            if (e.ClickedItem is VoiceProfileItem profile)
+                _viewModel.SelectVoiceCommand.Execute(profile);
         }
     }
 }
