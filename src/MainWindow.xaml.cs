@@ -198,9 +198,10 @@ public sealed partial class MainWindow : Window
             {
                 try
                 {
-                    // Kill Python processes matched by executable path
+                    // Only a Python whose path names LiveAIHost is this program's backend, as in
+                    // BackendProcessManager.KillStaleBackends; other Python programs are left alone.
                     var cmdLine = proc.MainModule?.FileName ?? "";
-                    if (cmdLine.Contains("LiveAIHost") || cmdLine.Contains("python"))
+                    if (cmdLine.Contains("LiveAIHost", StringComparison.OrdinalIgnoreCase))
                     {
                         proc.Kill(entireProcessTree: true);
                         proc.WaitForExit(3000);

@@ -71,7 +71,7 @@ public partial class VoiceProfileViewModel : ObservableObject
     public event EventHandler<bool>? PlaybackStateChanged;
 
     private string _recordingFilePath = string.Empty;
-    private static readonly TimeSpan MaxRecordingDuration = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan MaxRecordingDuration = TimeSpan.FromSeconds(30);
 
     public VoiceProfileViewModel(IVoiceService voiceService, ILocalStorageService localStorageService)
     {
