@@ -95,3 +95,34 @@ public class AIReplyMessageFactoryTests
         Assert.False(string.IsNullOrEmpty(message.Id));
     }
 }
+
+public class VoiceProfileTests
+{
+    [Fact]
+    public async Task Recording_BecomesAProfile_AndTheChoiceSurvivesARestart()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiveAIHost", "voice-profiles");
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        var recording = Path.Combine(Path.GetTempPath(), $"recording-{Guid.NewGuid():N}.wav");
+        File.WriteAllBytes(recording, new byte[] { (byte)'R', (byte)'I', (byte)'F', (byte)'F', 1, 2, 3 });
+        var service = new VoiceService(new ApiService());
+        Assert.False(service.HasVoiceProfile);
+
+        var id = await service.CloneVoiceAsync(recording, "Voice_101500");
+        Assert.Equal("Voice_101500.wav", id);
+        Assert.True(service.HasVoiceProfile);
+        Assert.True(await service.SetProfileAsync(id!));
+
+        Assert.Equal(id, new VoiceService(new ApiService()).CurrentProfileId);
+        Assert.Null(await service.CloneVoiceAsync(recording + ".missing", "Voice_101501"));
+        File.Delete(recording);
+    }
+
+    [Fact]
+    public void ProfileIds_SpeakWithTheDefaultVoice_UnlessTheyNameAnEdgeVoice()
+    {
+        Assert.Equal("id-ID-ArdiNeural", VoiceService.ResolveVoice("Voice_101500.wav"));
+        Assert.Equal("id-ID-ArdiNeural", VoiceService.ResolveVoice(null));
+        Assert.Equal("en-US-AriaNeural", VoiceService.ResolveVoice("en-US-AriaNeural"));
+    }
+}
