@@ -26,7 +26,9 @@ public sealed class NotificationService : INotificationService
     {
         try
         {
-            if (!IsEnabled(KeyNotifToast))
+            // One read of settings.json serves both switches.
+            var settings = new LocalSettingsStore();
+            if (!IsEnabled(settings, KeyNotifToast))
             {
                 Log.Debug("Toast dimatikan di Settings: {Title}", title);
                 return;
@@ -42,7 +44,7 @@ public sealed class NotificationService : INotificationService
             }
 
             var builder = new AppNotificationBuilder().AddText(title).AddText(message);
-            if (!IsEnabled(KeyNotifSounds))
+            if (!IsEnabled(settings, KeyNotifSounds))
             {
                 builder.MuteAudio();
             }
@@ -72,7 +74,7 @@ public sealed class NotificationService : INotificationService
     {
         try
         {
-            if (!IsEnabled(KeyNotifSounds))
+            if (!IsEnabled(new LocalSettingsStore(), KeyNotifSounds))
             {
                 return;
             }
@@ -91,9 +93,8 @@ public sealed class NotificationService : INotificationService
     /// <summary>
     /// A switch that was never saved counts as on, as the Settings page shows it.
     /// </summary>
-    private static bool IsEnabled(string key)
+    private static bool IsEnabled(LocalSettingsStore store, string key)
     {
-        var store = new LocalSettingsStore();
         return !store.TryGetValue(key, out var value) || value is not false;
     }
 }

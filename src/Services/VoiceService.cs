@@ -49,9 +49,9 @@ public sealed partial class VoiceService : IVoiceService
     }
 
     /// <summary>
-    /// Same folder that VoiceProfileViewModel records into and lists.
+    /// Per-user local application data folder that VoiceProfileViewModel records into and lists.
     /// </summary>
-    private static string ProfileDirectory =>
+    public static string ProfileDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiveAIHost", "voice-profiles");
 
     /// <summary>

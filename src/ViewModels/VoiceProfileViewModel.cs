@@ -472,8 +472,7 @@ public partial class VoiceProfileViewModel : ObservableObject
     /// <summary>
     /// Per-user local application data folder, shared by recording and listing.
     /// </summary>
-    private static string GetVoiceProfileDirectory() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiveAIHost", "voice-profiles");
+    private static string GetVoiceProfileDirectory() => VoiceService.ProfileDirectory;
 
     private static void TryDelete(string? path)
     {

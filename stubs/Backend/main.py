@@ -168,9 +168,9 @@ def synthesize(text, voice):
     if exe is None:
         return None
     lang = (voice or "").split("-")[0].lower()
-    for args in ([exe, "--stdout", "-v", lang, text], [exe, "--stdout", text]):
-        if not lang and "-v" in args:
-            continue
+    # The voice's language first; espeak-ng's default voice when it has no such language.
+    attempts = ([[exe, "--stdout", "-v", lang, text]] if lang else []) + [[exe, "--stdout", text]]
+    for args in attempts:
         done = subprocess.run(args, capture_output=True, timeout=60)
         if done.returncode == 0 and done.stdout:
             return done.stdout

@@ -27,8 +27,7 @@ public class AccountsViewModelTests
     private static async Task<AccountsViewModel> OpenedAsync(AccountsViewModel viewModel)
     {
         viewModel.OnActivated();
-        for (var i = 0; i < 50 && !viewModel.StatusMessage.StartsWith("Accounts:") && !viewModel.StatusMessage.StartsWith("Error"); i++)
-            await Task.Delay(100);
+        await TestEnvironment.WaitUntilAsync(() => viewModel.StatusMessage.StartsWith("Accounts:") || viewModel.StatusMessage.StartsWith("Error"));
         Assert.StartsWith("Accounts:", viewModel.StatusMessage);
         return viewModel;
     }

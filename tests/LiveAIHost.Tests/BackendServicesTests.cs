@@ -195,8 +195,7 @@ public class LicenseViewModelTests
 
         viewModel.OnActivated();
 
-        for (var i = 0; i < 50 && viewModel.TrialMessage.Length == 0; i++)
-            await Task.Delay(100);
+        await TestEnvironment.WaitUntilAsync(() => viewModel.TrialMessage.Length > 0);
         Assert.StartsWith("Masa uji coba sudah habis", viewModel.TrialMessage);
         Assert.Equal(0, viewModel.TrialDaysRemaining);
         Assert.False(viewModel.IsActivated);

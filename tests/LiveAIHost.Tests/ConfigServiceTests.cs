@@ -43,8 +43,7 @@ public class ConfigServiceTests
 
         await File.WriteAllTextAsync(service.GetConfigPath(), yaml);
 
-        for (var i = 0; i < 50 && service.GetConfig().HostName != "Kak Sari"; i++)
-            await Task.Delay(100);
+        await TestEnvironment.WaitUntilAsync(() => service.GetConfig().HostName == "Kak Sari");
         Assert.Equal("Kak Sari", service.GetConfig().HostName);
     }
 }

@@ -23,4 +23,14 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
     }
+
+    /// <summary>
+    /// For work the program starts without handing back its task (async void handlers, file
+    /// watchers): polls for up to five seconds; the caller asserts afterwards.
+    /// </summary>
+    public static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 50 && !condition(); i++)
+            await Task.Delay(100);
+    }
 }
