@@ -8,7 +8,7 @@ public class ConfigServiceTests
     private static ConfigService FreshConfig()
     {
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LiveAIHost", "config.yaml");
-        File.Delete(path);
+        if (File.Exists(path)) File.Delete(path);
         return new ConfigService();
     }
 

@@ -18,10 +18,12 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Directory.CreateDirectory(Home);
+        // As on Windows, the profile folders exist: on Linux GetFolderPath answers "" for a missing one.
+        var config = Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName;
+        var data = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
     }
 
     /// <summary>
