@@ -16,6 +16,7 @@ public class BackendProcessManager : IBackendProcessManager
     /// </summary>
     private Process? _backendProcess;
     private bool _isRunning;
+    private bool _killOnExitHooked;
     private readonly string _backendPath;
     private readonly string _pythonPath;
 
@@ -86,7 +87,16 @@ public class BackendProcessManager : IBackendProcessManager
                 CreateNoWindow = true
             };
 
-            _backendProcess = new Process { StartInfo = startInfo };
+            _backendProcess = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
+
+            // A backend that ends by itself (a crash) no longer counts as running, so the next
+            // start spawns a new one. An older process ending late leaves a newer one's flag alone.
+            var process = _backendProcess;
+            _backendProcess.Exited += (_, _) =>
+            {
+                if (_backendProcess == process)
+                    _isRunning = false;
+            };
 
             // Attach output handlers
             _backendProcess.OutputDataReceived += (sender, e) =>
@@ -105,12 +115,16 @@ public class BackendProcessManager : IBackendProcessManager
             _backendProcess.Start();
 
             // Pastikan backend ikut mati kalau app ter-kill paksa (Kill Switch / X)
-            System.AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            if (!_killOnExitHooked)
             {
-                // Reads the field at exit time, so it targets whichever process is current then.
-                // Any error here is ignored.
-                try { if (!_backendProcess.HasExited) _backendProcess.Kill(entireProcessTree: true); } catch { }
-            };
+                _killOnExitHooked = true;
+                System.AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+                {
+                    // Hooked once: it reads the field at exit time, so it targets whichever
+                    // process is current then. Any error here is ignored.
+                    try { if (!_backendProcess.HasExited) _backendProcess.Kill(entireProcessTree: true); } catch { }
+                };
+            }
             // Reading starts only here. Both redirected pipes are drained, so the backend does not
             // block on a full output buffer.
             _backendProcess.BeginOutputReadLine();
@@ -121,9 +135,11 @@ public class BackendProcessManager : IBackendProcessManager
             if (!await WaitForBackendReadyAsync(60000))
             {
                 Log.Error("Backend tidak sehat dalam 60 detik");
-                // Kills the unhealthy process tree. _isRunning stays false, so StopBackendAsync
-                // treats the backend as not running.
+                // Kills the unhealthy process tree and releases it. _isRunning stays false, so
+                // StopBackendAsync treats the backend as not running.
                 try { _backendProcess.Kill(entireProcessTree: true); } catch { }
+                _backendProcess.Dispose();
+                _backendProcess = null;
                 _isRunning = false;
                 return false;
             }
@@ -158,11 +174,12 @@ public class BackendProcessManager : IBackendProcessManager
             Log.Information($"Stopping backend (timeout: {timeoutSeconds}s)...");
 
             // Waits up to timeoutSeconds for the process to end on its own (10 → 10000 ms), then
-            // kills the whole tree.
+            // kills the whole tree. The wait is awaited, so the caller's thread is not held.
             if (!_backendProcess.HasExited)
             {
                 // Wait for process to exit with timeout
-                var exitSignal = _backendProcess.WaitForExit(timeoutSeconds * 1000);
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
+                var exitSignal = await _backendProcess.WaitForExitAsync(timeout.Token).ContinueWith(t => t.IsCompletedSuccessfully);
                 if (!exitSignal)
                 {
                     Log.Warning("Backend did not exit gracefully, force-killing...");

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using LiveAIHost.Services;
 using LiveAIHost.ViewModels;
 using Xunit;
@@ -17,12 +18,30 @@ public class BackendLifecycleTests
         Assert.True(_backend.Manager.IsRunning);
         Assert.True(await _backend.Api.IsConnectedAsync());
 
-        await _backend.Manager.StopBackendAsync(1);
+        // The wait for the backend to end is awaited, not held on the caller's thread.
+        var stopping = _backend.Manager.StopBackendAsync(1);
+        Assert.False(stopping.IsCompleted);
+        await stopping;
         Assert.False(_backend.Manager.IsRunning);
         Assert.Equal("Stopped", _backend.Manager.BackendStatus);
         Assert.False(await _backend.Api.IsConnectedAsync());
 
         Assert.True(await _backend.Manager.RestartBackendAsync(1));
+        Assert.True(await _backend.Api.IsConnectedAsync());
+    }
+
+    [Fact]
+    public async Task CrashedBackend_IsStartedAgain()
+    {
+        // The backend is found by its command line, which only Linux shows (in /proc).
+        if (OperatingSystem.IsWindows()) return;
+        var script = Path.Combine(AppContext.BaseDirectory, "Backend", "main.py");
+        Assert.True(_backend.Manager.IsRunning);
+        Process.GetProcesses().First(p => File.Exists($"/proc/{p.Id}/cmdline") && File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(script)).Kill();
+
+        await TestEnvironment.WaitUntilAsync(() => !_backend.Manager.IsRunning);
+        Assert.False(_backend.Manager.IsRunning);
+        Assert.True(await _backend.Manager.StartBackendAsync());
         Assert.True(await _backend.Api.IsConnectedAsync());
     }
 
