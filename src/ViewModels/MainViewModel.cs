@@ -28,6 +28,8 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string statusMessage = "Initializing...";
 
+    private bool _isInitializing;
+
     /// <summary>
     /// Initializes a new instance of the MainViewModel.
     /// </summary>
@@ -55,8 +57,22 @@ public partial class MainViewModel : ObservableObject
     public async Task OnWindowActivatedAsync()
     {
         Log.Information("Window activated");
-        // Each call runs the whole retry sequence again.
-        await InitializeAsync();
+        // The retry sequence runs only while not connected and not already running, so refocusing
+        // the window keeps the live stream status and shows no second toast.
+        if (IsConnected || _isInitializing)
+        {
+            return;
+        }
+
+        _isInitializing = true;
+        try
+        {
+            await InitializeAsync();
+        }
+        finally
+        {
+            _isInitializing = false;
+        }
     }
 
     /// <summary>

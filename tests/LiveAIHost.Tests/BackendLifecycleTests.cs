@@ -70,12 +70,19 @@ public class BackendLifecycleTests
         settings["Settings.Notifications.Toast"] = false;
         settings.Save();
         var api = new ApiService();
-        var viewModel = new MainViewModel(api, new StreamService(api), new ConfigService(), new NotificationService());
+        var stream = new StreamService(api);
+        var viewModel = new MainViewModel(api, stream, new ConfigService(), new NotificationService());
 
         await viewModel.OnWindowActivatedAsync();
 
         Assert.True(viewModel.IsConnected);
         Assert.Equal("Connected", viewModel.StatusMessage);
         Assert.Equal(StreamStatus.Offline, viewModel.ConnectionStatus);
+
+        // Refocusing the window while a stream runs keeps its status.
+        Assert.True(await stream.StartStreamAsync("budi"));
+        await viewModel.OnWindowActivatedAsync();
+        Assert.Equal(StreamStatus.Online, viewModel.ConnectionStatus);
+        Assert.True(await stream.StopStreamAsync());
     }
 }
