@@ -55,14 +55,20 @@ public class ConfigService : IConfigService
 
             var yaml = serializer.Serialize(_config);
             
-            // Disable watcher temporarily to avoid recursive change detection
+            // Disable watcher temporarily to avoid recursive change detection; it is enabled again
+            // even when the write fails.
             if (_watcher != null)
                 _watcher.EnableRaisingEvents = false;
 
-            File.WriteAllText(_configPath, yaml);
-
-            if (_watcher != null)
-                _watcher.EnableRaisingEvents = true;
+            try
+            {
+                File.WriteAllText(_configPath, yaml);
+            }
+            finally
+            {
+                if (_watcher != null)
+                    _watcher.EnableRaisingEvents = true;
+            }
 
             Log.Information("Config saved successfully");
             ConfigChanged?.Invoke(this, new ConfigChangedEventArgs { Config = _config });
@@ -119,10 +125,10 @@ public class ConfigService : IConfigService
         }
         catch (Exception ex)
         {
-            // Any read or parse error replaces the in-memory config with the defaults and rewrites
-            // the file with them.
-            Log.Error(ex, "Error loading config, using default");
-            CreateDefaultConfig();
+            // A read or parse error (a file locked or half written by an external edit) keeps the
+            // config in memory (the last one read, or a blank one at start) and leaves the user's
+            // file as it is.
+            Log.Error(ex, "Error loading config, keeping the current settings");
         }
     }
 

@@ -45,5 +45,13 @@ public class ConfigServiceTests
 
         await TestEnvironment.WaitUntilAsync(() => service.GetConfig().HostName == "Kak Sari");
         Assert.Equal("Kak Sari", service.GetConfig().HostName);
+
+        // A half-written edit is not overwritten with the defaults, and the last settings stay.
+        const string halfWritten = "hostName: [Kak Sa";
+        await File.WriteAllTextAsync(service.GetConfigPath(), halfWritten);
+
+        await TestEnvironment.WaitUntilAsync(() => File.ReadAllText(service.GetConfigPath()) != halfWritten);
+        Assert.Equal(halfWritten, File.ReadAllText(service.GetConfigPath()));
+        Assert.Equal("Kak Sari", service.GetConfig().HostName);
     }
 }
