@@ -16,8 +16,12 @@ public sealed class MonitoringSessionGate
     /// </summary>
     public bool TryStart()
     {
+        // A refused start leaves the running session's completion source, so its waiters still
+        // finish on Stop.
+        if (Interlocked.CompareExchange(ref _isActive, 1, 0) != 0)
+            return false;
         _completionSource = new TaskCompletionSource<bool>();
-        return Interlocked.CompareExchange(ref _isActive, 1, 0) == 0;
+        return true;
     }
 
     public void Stop()

@@ -365,7 +365,7 @@ namespace LiveAIHost.ViewModels
         var elapsed = DateTime.UtcNow - _liveStartTime.Value;
         _dispatcherQueue.TryEnqueue(() =>
         {
-            UptimeFormatted = $"{elapsed.Hours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}";
+            UptimeFormatted = $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}";
         });
     }
 
@@ -758,9 +758,10 @@ namespace LiveAIHost.ViewModels
                 _uptimeTimer?.Dispose();
                 _liveStartTime = null;
 
-                // StartMonitoringAsync completes only when the new session ends, so the log line
-                // and the true result follow the end of that stream, not its start.
-                await StartMonitoringAsync();
+                // StartMonitoringAsync completes only when the new session ends and catches its own
+                // errors, so it is not awaited: the session runs in the background and the caller
+                // gets its answer at once.
+                _ = StartMonitoringAsync();
 
                 Log.Information("TikTok connected: {Username}", username);
                 return true;

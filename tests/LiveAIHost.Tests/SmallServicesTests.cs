@@ -37,13 +37,14 @@ public class MonitoringSessionGateTests
         await gate.WaitForCompletionAsync();
 
         Assert.True(gate.TryStart());
+        var waitingBefore = gate.WaitForCompletionAsync();
         Assert.False(gate.TryStart());
         var waiting = gate.WaitForCompletionAsync();
         Assert.False(waiting.IsCompleted);
 
         gate.Stop();
 
-        await waiting.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.WhenAll(waitingBefore, waiting).WaitAsync(TimeSpan.FromSeconds(5));
         Assert.False(gate.IsActive);
         Assert.True(gate.TryStart());
     }
