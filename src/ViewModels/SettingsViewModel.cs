@@ -457,8 +457,34 @@ namespace LiveAIHost.ViewModels
         {
             try
             {
-                LoadSettings();
-                _ = RefreshFromBackendAsync();
+                // The fields take the values of a first start (the default config.yaml and the
+                // fallbacks of LoadSettings); as with any edit, Save stores them. API keys stay.
+                TiktokUsername = "";
+                HostName = "AI Host";
+                BannerText = "Tanya apa saja, AI jawab!";
+                Topic = "IT & Technology";
+                Moderators = new ObservableCollection<string>();
+                AiProvider = "Kimi (Moonshot)";
+                AiModel = ModelCatalog[AiProvider][0];
+                VoiceName = "id-ID-ArdiNeural";
+                MainSceneHotkey = "Alt+F1";
+                GiftSceneHotkey = "Alt+F2";
+                BreakSceneHotkey = "Alt+F3";
+                Timeout = 30;
+                UseOnlineTts = true;
+                HotkeyEnabled = true;
+                EnableToastNotifications = true;
+                EnableSounds = true;
+                ShowJoinEvents = true;
+                ShowGiftNotifications = true;
+                IdleReminderInterval = 300;
+                PersonaText = string.Empty;
+                CurrentTheme = "System";
+                CompactMode = false;
+                AnimationsEnabled = true;
+                TransparencyEffects = true;
+                AccentColor = "Default";
+                FaqItems = CreateDefaultFaq();
                 _notificationService.ShowInfoToast("Reset", "Settings reset to defaults");
                 Log.Information("Settings reset to defaults");
             }
@@ -648,7 +674,9 @@ namespace LiveAIHost.ViewModels
                             AiProvider = provider;
                         }
                     }
-                    if (ai.TryGetProperty("model", out var mod) && mod.ValueKind == JsonValueKind.String)
+                    // Only a model the catalog lists for the provider is taken, as in LoadSettings.
+                    if (ai.TryGetProperty("model", out var mod) && mod.ValueKind == JsonValueKind.String
+                        && ModelCatalog.TryGetValue(AiProvider, out var models) && models.Contains(mod.GetString()))
                     {
                         AiModel = mod.GetString() ?? AiModel;
                     }
