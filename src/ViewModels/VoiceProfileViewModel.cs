@@ -32,6 +32,7 @@ public partial class VoiceProfileViewModel : ObservableObject
     private readonly DispatcherQueue _dispatcher;
     private CaptureNS.MediaCapture? _mediaCapture;
     private MediaPlayer? _mediaPlayer;
+    private TaskCompletionSource? _playbackCompletion;
     private CancellationTokenSource? _recordingCts;
 
     [ObservableProperty]
@@ -349,6 +350,9 @@ public partial class VoiceProfileViewModel : ObservableObject
         try
         {
             _mediaPlayer?.Pause();
+            // A paused player raises no MediaEnded, so the wait in PlayFileAsync is cancelled
+            // here and PlayTest runs its cleanup.
+            _playbackCompletion?.TrySetCanceled();
             IsPlaying = false;
             PlaybackStateChanged?.Invoke(this, false);
             PlaybackStatusChanged?.Invoke(this, "Pemutaran dihentikan.");
@@ -370,13 +374,25 @@ public partial class VoiceProfileViewModel : ObservableObject
         // Declared first so the lambda can unsubscribe itself. Otherwise handlers would pile up on
         // the shared player across plays.
         TypedEventHandler<MediaPlayer, object>? onEnded = null;
+        TypedEventHandler<MediaPlayer, MediaPlayerFailedEventArgs>? onFailed = null;
         onEnded = (sender, args) =>
         {
             sender.MediaEnded -= onEnded;
+            sender.MediaFailed -= onFailed;
             tcs.TrySetResult();
+        };
+        // A file the player cannot open or play raises MediaFailed instead, which ends the wait
+        // with the error.
+        onFailed = (sender, args) =>
+        {
+            sender.MediaEnded -= onEnded;
+            sender.MediaFailed -= onFailed;
+            tcs.TrySetException(new InvalidOperationException(args.ErrorMessage));
         };
         // Subscribed before Play so the end of a very short clip cannot be missed.
         _mediaPlayer.MediaEnded += onEnded;
+        _mediaPlayer.MediaFailed += onFailed;
+        _playbackCompletion = tcs;
 
         var file = await StorageFile.GetFileFromPathAsync(path);
         _mediaPlayer.Source = MediaSource.CreateFromStorageFile(file);
