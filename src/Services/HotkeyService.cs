@@ -182,8 +182,8 @@ public class HotkeyService : IHotkeyService
     }
 
     /// <summary>
-    /// Only the names listed here map to a key. Anything else returns 0, which RegisterHotkey
-    /// rejects.
+    /// Only the names listed here and single letters or digits map to a key. Anything else
+    /// returns 0, which RegisterHotkey rejects.
     /// </summary>
     private uint GetVirtualKeyCode(string key)
     {
@@ -217,6 +217,8 @@ public class HotkeyService : IHotkeyService
             "space" => 0x20,
             "enter" => 0x0D,
             "escape" => 0x1B,
+            // Any other single letter or digit: its virtual-key code is its uppercase ASCII code
+            _ when key.Length == 1 && char.IsAsciiLetterOrDigit(key[0]) => char.ToUpperInvariant(key[0]),
             _ => 0
         };
     }
