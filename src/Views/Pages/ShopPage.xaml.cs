@@ -6,6 +6,7 @@ namespace LiveAIHost.Views.Pages
     {
         public ShopPage()
         {
+            InitializeComponent();
         }
     }
 }
