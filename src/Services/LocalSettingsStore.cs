@@ -73,7 +73,11 @@ public sealed class LocalSettingsStore
     public bool TryGetValue(string key, out object? value)
     {
         value = null;
-        if (!_values.TryGetValue(key, out var el)) return false;
+        JsonElement el;
+        lock (_lock)
+        {
+            if (!_values.TryGetValue(key, out el)) return false;
+        }
         // Whole numbers in int range come back as int and all other numbers as double. For
         // example, 3 gives int 3, while 3.5 and 5000000000 give doubles.
         value = el.ValueKind switch

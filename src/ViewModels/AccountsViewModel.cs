@@ -167,9 +167,10 @@ public class AccountsViewModel : INotifyPropertyChanged
     /// </summary>
     public async Task SetDefaultAccountAsync(Account account)
     {
-        // SelectAccountAsync catches its own errors, so the flags below are set whether or not the
-        // switch succeeded.
+        // SelectAccountAsync catches its own errors and selects the account only on success, so
+        // a failed switch leaves the flags and its status as they are.
         await SelectAccountAsync(account);
+        if (SelectedAccount != account) return;
         foreach (var acc in Accounts)
         {
             // Compared by reference: only the passed instance is flagged, and only if it is in

@@ -14,8 +14,8 @@ public class ActivityItem
     }
 
     /// <summary>
-    /// Buckets truncate toward zero: a 90-minute gap shows "1h ago" and a 59-second gap shows
-    /// "now".
+    /// Buckets truncate toward zero: a 90-minute gap shows "1h ago", a 59-second gap shows
+    /// "now" and a 50-hour gap shows "2d ago".
     /// </summary>
     private static string GetTimeAgo(DateTime value)
     {
@@ -27,6 +27,6 @@ public class ActivityItem
             return $"{(int)diff.TotalMinutes}m ago";
         if (diff.TotalHours < 24)
             return $"{(int)diff.TotalHours}h ago";
-        return "today";
+        return $"{(int)diff.TotalDays}d ago";
     }
 }

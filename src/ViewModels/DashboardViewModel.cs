@@ -195,18 +195,18 @@ namespace LiveAIHost.ViewModels
 
                 if (IsTikTokLiveConnected)
                 {
-                    // App state is cleared before the disconnect request, so it stays cleared even
-                    // when the backend rejects it.
-                    _appStateService.IsConnected = false;
-                    _appStateService.CurrentTikTokUsername = null;
                     var disconnectResult = await _apiService.PostAsync<JsonElement>("tiktok/disconnect", null);
-                    // Any reply that is not a JSON object is treated as a rejection.
+                    // Any reply that is not a JSON object is treated as a rejection, and app state
+                    // stays connected, as the dashboard does.
                     if (disconnectResult.ValueKind != JsonValueKind.Object)
                     {
                         _notificationService.ShowErrorToast("TikTok LIVE", "Backend did not accept the disconnect request");
                         IsTikTokLiveActionEnabled = true;
                         return;
                     }
+
+                    _appStateService.IsConnected = false;
+                    _appStateService.CurrentTikTokUsername = null;
 
                     // Passing the current username keeps it displayed after going offline.
                     ApplyTikTokStatus("offline", TiktokUsername, null);
