@@ -200,8 +200,8 @@ public sealed partial class MainWindow : Window
                 {
                     // Only a Python whose path names LiveAIHost is this program's backend, as in
                     // BackendProcessManager.KillStaleBackends; other Python programs are left alone.
-                    var cmdLine = proc.MainModule?.FileName ?? "";
-                    if (cmdLine.Contains("LiveAIHost", StringComparison.OrdinalIgnoreCase))
+                    var path = proc.MainModule?.FileName ?? "";
+                    if (path.Contains("LiveAIHost", StringComparison.OrdinalIgnoreCase))
                     {
                         proc.Kill(entireProcessTree: true);
                         proc.WaitForExit(3000);

@@ -38,7 +38,7 @@ public sealed class AIQueueInbox
         {
             // Runs after removal, so a speech failure throws with the item already gone from
             // Items.
-            if (response?.Reply is not null) { await _voiceService.SpeakAsync(response.Reply.Text, "default"); }
+            if (response.Reply is not null) { await _voiceService.SpeakAsync(response.Reply.Text, "default"); }
         }
         return response;
     }
@@ -51,7 +51,7 @@ public sealed class AIQueueInbox
         for (int index = 0; index < Items.Count; index++) { if (string.Equals(Items[index].Id, itemId, StringComparison.Ordinal)) { Items.RemoveAt(index); Total = Math.Max(0, Total - 1); break; } }
         if (_voiceService is not null)
         {
-            if (response?.Reply is not null) { await _voiceService.SpeakAsync(response.Reply.Text, "default"); }
+            if (response.Reply is not null) { await _voiceService.SpeakAsync(response.Reply.Text, "default"); }
         }
         return response;
     }

@@ -510,7 +510,7 @@ namespace LiveAIHost.ViewModels
 
                     case "ai_reply":
                         var aiReplyText = root.TryGetProperty("text", out var aiReplyTx) ? (aiReplyTx.GetString() ?? "") : "";
-                        var aiReplyTarget = root.TryGetProperty("reply_to", out var aiReplyTarget2) ? (aiReplyTarget2.GetString() ?? "viewer") : "viewer";
+                        var aiReplyTarget = root.TryGetProperty("reply_to", out var aiReplyTo) ? (aiReplyTo.GetString() ?? "viewer") : "viewer";
                         chatMessage = new ChatMessage
                         {
                             Username = "AI",

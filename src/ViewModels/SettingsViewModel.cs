@@ -550,9 +550,9 @@ namespace LiveAIHost.ViewModels
                 EnableSounds = values.TryGetValue(KeyNotifSounds, out var sounds) && sounds is bool b4 ? b4 : true;
                 ShowJoinEvents = values.TryGetValue(KeyNotifJoinEvents, out var join) && join is bool b5 ? b5 : true;
                 ShowGiftNotifications = values.TryGetValue(KeyNotifGifts, out var gift) && gift is bool b6 ? b6 : true;
-                IdleReminderInterval = values.TryGetValue(KeyNotifIdleReminder, out var idle) && idle is int i5 ? i5 : 300;
+                IdleReminderInterval = values.TryGetValue(KeyNotifIdleReminder, out var idle) && idle is int idleSeconds ? idleSeconds : 300;
 
-                PersonaText = values.TryGetValue(KeyPersonaText, out var persona) && persona is string p1 ? p1 : string.Empty;
+                PersonaText = values.TryGetValue(KeyPersonaText, out var persona) && persona is string personaStr ? personaStr : string.Empty;
                 CurrentTheme = values.TryGetValue(KeyTheme, out var savedTheme) && savedTheme is string themeStr ? themeStr : "System";
                 CompactMode = values.TryGetValue(KeyUiCompact, out var compact) && compact is bool cb ? cb : false;
                 AnimationsEnabled = values.TryGetValue(KeyUiAnimations, out var anims) && anims is bool ab ? ab : true;

@@ -48,7 +48,7 @@ namespace LiveAIHost.Views.Pages
             {
                 // mm is the minutes component only (0-59), so 3,725 s shows as 02:05.
                 _viewModel.RecordingTimeUpdated += (sender, times) =>
-                    timerBlock.Text = $"{times.Item1:mm\\:ss} / {times.Item2:mm\\:ss}";
+                    timerBlock.Text = $"{times.Elapsed:mm\\:ss} / {times.Max:mm\\:ss}";
             }
 
             // Wire up recording progress
